@@ -29,7 +29,7 @@ internal static class CcSwitchSetup
 		return Path.Combine(dir, "cc-switch.db");
 	}
 
-	internal static (bool Changed, string Target, string[] Backups) Apply(Target target, Access access, ModelSelection selection, string home, string appData, string? clientHomeOverride)
+	internal static (bool Unchanged, string Target, string[] Backups) Apply(Target target, Access access, ModelSelection selection, string home, string appData, string? clientHomeOverride)
 	{
 		var codex = target == Target.CcSwitchCodex;
 		var app = codex ? "codex" : "claude";
@@ -78,7 +78,7 @@ internal static class CcSwitchSetup
 			if (targetSettings["env"] is JsonObject env && IsLoopback(String(env, "ANTHROPIC_BASE_URL"))) throw ProxyMode();
 			Setup.Merge(targetSettings, Target.Claude, access, selection, false);
 			plans.Add(ConfigPlan.FromText(targetPath, targetBytes, Setup.Format(targetSettings) + "\n"));
-			provider = Setup.MergeDocument(null, Target.Claude, access, selection, false);
+			provider = (JsonObject)Setup.MergeDocument(null, Target.Claude, access, selection, false)!;
 		}
 		// The settings switch to this provider is written last, after the client files it refers
 		// to.

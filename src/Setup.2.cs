@@ -78,7 +78,7 @@ internal sealed class ConfigPlan
                 var document = root ?? new JsonObject();
                 if (document is not JsonObject desktop)
                     throw new SetupException("ZCode 桌面配置不是 JSON 对象；未修改文件。");
-                DesktopSetup.MergeZCode(desktop, access, selection);
+                DesktopSetup.MergeZCode(desktop, access, selection, false, false);
                 updated = desktop;
             }
             else
@@ -222,7 +222,7 @@ internal static class Catalog
                 HttpStatusCode.Unauthorized => "鉴权失败（401）。请确认粘贴的是完整、有效的 Key。",
                 HttpStatusCode.Forbidden => "访问被拒绝（403）。请检查 Key 状态和 IP 白名单。",
                 HttpStatusCode.PaymentRequired => "无法读取模型（402）。请检查 Key 的额度限制。",
-                HttpStatusCode.TooManyRequests => "请求过于频繁（429），请稍后再试。",
+                (HttpStatusCode)429 => "请求过于频繁（429），请稍后再试。",
                 var status when (int)status is >= 300 and < 400 =>
                     "API 地址返回了重定向。为保护 Key，本工具未跟随跳转。",
                 _ => $"获取模型失败（HTTP {(int)response.StatusCode}）。"

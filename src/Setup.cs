@@ -367,7 +367,7 @@ internal static class Setup
             env["ANTHROPIC_DEFAULT_HAIKU_MODEL"] = haiku;
             return Format(new JsonObject { ["env"] = env });
         }
-        if (target is Target.HermesAgent or Target.OpenClaw) return CcSwitchSetup.Preview(target, access, selection);
+        if (target is Target.CcSwitchCodex or Target.CcSwitchClaude) return CcSwitchSetup.Preview(target, access, selection);
         if (target is Target.ZCodeDesktop or Target.DeepSeekHarness) return DesktopSetup.Preview(access, selection);
         // Built from a null document, so this shows what a new file would contain, not the result
         // of merging into an existing file.
