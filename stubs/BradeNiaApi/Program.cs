@@ -69,7 +69,7 @@ async Task Serve(TcpClient client)
         await Write(tls, $"HTTP/1.1 {status}\r\nContent-Type: application/json\r\nContent-Length: {content.Length}\r\nConnection: close\r\n\r\n");
         await tls.WriteAsync(content);
     }
-    catch (Exception e) when (e is IOException or AuthenticationException or IndexOutOfRangeException)
+    catch (Exception e) when (e is IOException or AuthenticationException)
     {
         Console.WriteLine($"Connection dropped: {e.Message}");
     }
