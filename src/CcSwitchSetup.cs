@@ -20,7 +20,7 @@ internal static class CcSwitchSetup
 	};
 
 	internal static string Preview(Target target, Access access, ModelSelection selection) =>
-		$"CC Switch → {Tool(target)}\r\n供应商：BradeNia\r\n协议：{(target != Target.CcSwitchCodex ? "Anthropic Messages\r\nBase URL：" + access.Origin : "OpenAI Responses\r\nBase URL：" + access.OpenAiBase)}\r\nKey：{"<API Key 已隐藏>"}\r\n默认模型：{selection.Default}\r\n写入所勾选的模型：\r\n{string.Join("\r\n", selection.Ids)}";
+		$"CC Switch → {Tool(target)}\r\n供应商：BradeNia\r\n协议：{(target != Target.CcSwitchCodex ? "Anthropic Messages\r\nBase URL：" + access.Origin : "OpenAI Responses\r\nBase URL：" + access.OpenAiBase)}\r\nKey：{Setup.Mask}\r\n默认模型：{selection.Default}\r\n写入所勾选的模型：\r\n{string.Join("\r\n", selection.Ids)}";
 
 	internal static string DatabasePath(string home, string appData)
 	{
@@ -69,7 +69,7 @@ internal static class CcSwitchSetup
 			plans.Add(catalogPlan);
 			plans.Add(ConfigPlan.FromText(targetPath, targetBytes, codexConfig));
 			// The database copy omits the catalog file path and embeds the model list instead.
-			provider = new() { ["auth"] = new JsonObject { ["OPENAI_API_KEY"] = access.Key }, ["config"] = CodexConfiguration("", access, selection.Default, null), ["modelCatalog"] = new JsonObject { ["models"] = new JsonArray(selection.Ids.Select((id, index) => (JsonNode)new JsonObject { ["model"] = id, ["displayName"] = id, ["contextWindow"] = 128000, ["inputModalities"] = new JsonArray("text"), ["supportsParallelToolCalls"] = false, ["defaultReasoningLevel"] = "none" }).ToArray()) } };
+			provider = new() { ["auth"] = new JsonObject { ["OPENAI_API_KEY"] = access.Key }, ["config"] = CodexConfiguration("", access, selection.Default, null), ["modelCatalog"] = new JsonObject { ["models"] = new JsonArray(selection.Ids.Select(id => new JsonObject { ["model"] = id, ["displayName"] = id, ["contextWindow"] = 128000, ["inputModalities"] = new JsonArray("text"), ["supportsParallelToolCalls"] = false, ["defaultReasoningLevel"] = "none" }).ToArray()) } };
 		}
 		else
 		{
@@ -218,7 +218,7 @@ internal static class CcSwitchSetup
 			ConfigPlan.CheckDuplicates(document.RootElement);
 			return JsonNode.Parse(document.RootElement.GetRawText()) as JsonObject ?? throw new SetupException("配置不是 JSON 对象，未写入。");
 		}
-		catch (Exception e) when (e is System.Text.Json.JsonException or DecoderFallbackException) { throw new SetupException("配置不是有效的 UTF-8 JSON，未写入。"); }
+		catch (Exception e) when (e is JsonException or DecoderFallbackException) { throw new SetupException("配置不是有效的 UTF-8 JSON，未写入。"); }
 	}
 	/// <summary>
 	/// An absent key or a JSON null gives null. Any other non-string value is refused.
@@ -263,7 +263,7 @@ internal static class CcSwitchSetup
 	/// <summary>
 	/// Priority follows selection order, so the first selected id gets 0.
 	/// </summary>
-	private static JsonObject Catalog(ModelSelection selection) => new() { ["models"] = new JsonArray(selection.Ids.Select((id, index) => (JsonNode)new JsonObject {
+	private static JsonObject Catalog(ModelSelection selection) => new() { ["models"] = new JsonArray(selection.Ids.Select((id, index) => new JsonObject {
 		["slug"] = id, ["display_name"] = id, ["description"] = "BradeNia · " + id, ["base_instructions"] = "You are Codex, an assistant that helps the user with software development.", ["default_reasoning_level"] = "none",
 		["supported_reasoning_levels"] = new JsonArray(new JsonObject { ["effort"] = "none", ["description"] = "Default" }),
 		["shell_type"] = "shell_command", ["visibility"] = "list", ["supported_in_api"] = true, ["priority"] = index,

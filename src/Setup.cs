@@ -228,10 +228,10 @@ internal static class Setup
     {
         // CodeBuddy 的 apiKey 直接位于每个模型对象上，而不是独立的 provider/options.apiKey。
         if (!root.ContainsKey("models")) root["models"] = new JsonArray();
-        if (root["models"] as JsonArray is not { } catalog)
+        if (root["models"] is not JsonArray catalog)
             throw new SetupException("现有配置的 models 不是 JSON 数组；为避免覆盖，未修改文件。");
         if (root.ContainsKey("availableModels") &&
-            (root["availableModels"] as JsonArray is not { } existingAvailability
+            (root["availableModels"] is not JsonArray existingAvailability
                 || existingAvailability.Any(node => ReadString(node) == null)))
             throw new SetupException("现有配置的 availableModels 不是字符串数组；未修改文件。");
 
