@@ -4,7 +4,7 @@ using YamlDotNet.RepresentationModel;
 using System.Text.Json.Nodes;
 namespace BradeNia.AgentSetup;
 internal static class DesktopSetup {
-const string ProviderId="bradenia-agent-setup"; const string DshKeyRef="BRADENIA_AGENT_SETUP_API_KEY"; const string Masked="<API Key 已隐藏>";
+const string ProviderId="bradenia-agent-setup"; const string DshKeyRef="BRADENIA_AGENT_SETUP_API_KEY"; const string Masked=Setup.Mask;
 /// <summary>
 /// Prefers provider_config.json and falls back to config.json only when that file is missing and
 /// config.json exists. When neither exists, the provider path is returned so a new file is created
@@ -24,18 +24,18 @@ internal static string Preview(Access access,ModelSelection selection)=>$"供应
 /// A missing key gets a new container. An existing value of another type throws instead of being
 /// replaced, so unrecognised data is never overwritten.
 /// </summary>
-static JsonObject Object(JsonObject node,string key){if(!node.ContainsKey(key))node[key]=new JsonObject();return node[key] as JsonObject??throw InvalidZCode();}
-static JsonArray Array(JsonObject node,string key){if(!node.ContainsKey(key))node[key]=new JsonArray();return node[key] as JsonArray??throw InvalidZCode();}
+static JsonObject GetObject(JsonObject node,string key){if(!node.ContainsKey(key))node[key]=new JsonObject();return node[key] as JsonObject??throw InvalidZCode();}
+static JsonArray GetArray(JsonObject node,string key){if(!node.ContainsKey(key))node[key]=new JsonArray();return node[key] as JsonArray??throw InvalidZCode();}
 static SetupException InvalidZCode()=>new("ZCode 桌面配置格式与此版本助手不兼容；未修改文件。");
-static string? Text(JsonNode? value)=>value is JsonValue v&&v.TryGetValue<string>(out var s)?s:null;
+static string? ReadString(JsonNode? value)=>value is JsonValue v&&v.TryGetValue<string>(out var s)?s:null;
 static JsonArray Ids(IEnumerable<string> ids)=>new(ids.Select(id=>JsonValue.Create(id)).ToArray());
 internal static void MergeZCode(JsonObject root,Access access,ModelSelection selection,bool masked,bool personal){
  var key=masked?Masked:access.Key;
  if(!personal){
-  var provider=Object(Object(root,"provider"),ProviderId);provider["name"]="BradeNia";provider["kind"]="openai-compatible";provider["source"]="custom";provider["enabled"]=true;
-  var options=Object(provider,"options");options["baseURL"]=access.OpenAiBase;options["apiKey"]=key;options["apiKeyRequired"]=true;
-  var models=Object(provider,"models");
-  foreach(var id in selection.Ids){var model=Object(models,id);model["name"]??=id;}
+  var provider=GetObject(GetObject(root,"provider"),ProviderId);provider["name"]="BradeNia";provider["kind"]="openai-compatible";provider["source"]="custom";provider["enabled"]=true;
+  var options=GetObject(provider,"options");options["baseURL"]=access.OpenAiBase;options["apiKey"]=key;options["apiKeyRequired"]=true;
+  var models=GetObject(provider,"models");
+  foreach(var id in selection.Ids){var model=GetObject(models,id);model["name"]??=id;}
   // Selected ids come first in selection order, then earlier models keep their order. For example,
   // selection [b,a] over {a,c} gives {b,a,c}. Each node is cloned because a JsonNode cannot have
   // two parents.
@@ -44,19 +44,19 @@ internal static void MergeZCode(JsonObject root,Access access,ModelSelection sel
  }
  // Only schema version 1 is accepted. A file without a version is treated as new and stamped 1.
  if(root.ContainsKey("schemaVersion")&&!JsonNode.DeepEquals(root["schemaVersion"],JsonValue.Create(1)))throw InvalidZCode();
- root["schemaVersion"]=1;var config=Object(root,"config");var rules=Object(config,"modelConfigRules");Array(rules,"providerModelRules");Array(rules,"manualProviderModelRules");
- var providers=Array(Object(config,"providerConfigRules"),"providerRules");
+ root["schemaVersion"]=1;var config=GetObject(root,"config");var rules=GetObject(config,"modelConfigRules");GetArray(rules,"providerModelRules");GetArray(rules,"manualProviderModelRules");
+ var providers=GetArray(GetObject(config,"providerConfigRules"),"providerRules");
  if(providers.Any(x=>x is not JsonObject))throw InvalidZCode();
  // Several rules for this provider id abort the merge rather than editing one at random.
- var matches=providers.OfType<JsonObject>().Where(x=>Text(x["providerId"])==ProviderId).ToArray();if(matches.Length>1)throw InvalidZCode();
+ var matches=providers.OfType<JsonObject>().Where(x=>ReadString(x["providerId"])==ProviderId).ToArray();if(matches.Length>1)throw InvalidZCode();
  var rule=matches.SingleOrDefault()??new JsonObject{["providerId"]=ProviderId};if(matches.Length==0)providers.Add(rule);
  if(rule.ContainsKey("templateId"))throw InvalidZCode();rule["providerName"]="BradeNia";rule["enabled"]=true;
- var entry=Object(rule,"config");entry["group"]="standard-personal";
- var accessRule=Object(entry,"access");accessRule["type"]="api-key";accessRule["apiKey"]=key;
- var api=Object(entry,"api");api["type"]="openai-chat-completions";api["baseUrl"]=access.OpenAiBase;
+ var entry=GetObject(rule,"config");entry["group"]="standard-personal";
+ var accessRule=GetObject(entry,"access");accessRule["type"]="api-key";accessRule["apiKey"]=key;
+ var api=GetObject(entry,"api");api["type"]="openai-chat-completions";api["baseUrl"]=access.OpenAiBase;
  // Every stored id must be a string. The merged list puts the selection first, then old ids,
  // without duplicates. For example, selection [x] with [y,x] gives [x,y].
- var existing=Array(entry,"personalModelIds");if(existing.Any(x=>Text(x)==null))throw InvalidZCode();var owned=selection.Ids.Concat(existing.Select(x=>Text(x)!)).Distinct(StringComparer.Ordinal).ToArray();
+ var existing=GetArray(entry,"personalModelIds");if(existing.Any(x=>ReadString(x)==null))throw InvalidZCode();var owned=selection.Ids.Concat(existing.Select(x=>ReadString(x)!)).Distinct(StringComparer.Ordinal).ToArray();
  entry["personalModelIds"]=Ids(owned);entry["modelOrder"]=Ids(owned);
  config["defaultModelSelection"]=new JsonObject{["providerId"]=ProviderId,["modelId"]=selection.Default};
 }
@@ -84,8 +84,8 @@ internal static (ConfigPlan Credential,ConfigPlan Config) PlanDsh(string home,Ac
   foreach(var id in selection.Ids)byId.TryAdd(id,new YamlMappingNode{{"id",Scalar(id)},{"name",Scalar(id)}});
   provider.Children[Scalar("models")]=new YamlSequenceNode(selection.Ids.Concat(byId.Keys).Distinct(StringComparer.Ordinal).Select(id=>byId[id]));
   // A missing or blank credentials file starts as version 1. Any other version is rejected.
-  var oldCred=ConfigPlan.Read(credPath);var credDoc=ReadYaml(oldCred,new YamlMappingNode{{"version","1"},{"records",new YamlMappingNode()}});if(credDoc is not YamlMappingNode m2||Get(m2,"version") is not YamlScalarNode v||v.Value!="1")throw InvalidYaml();
-  Map(m2,"refs").Children[Scalar(DshKeyRef)]=Scalar(access.Key);
+  var oldCred=ConfigPlan.Read(credPath);var credDoc=ReadYaml(oldCred,new YamlMappingNode{{"version","1"},{"records",new YamlMappingNode()}});if(credDoc is not YamlMappingNode credentials||Get(credentials,"version") is not YamlScalarNode v||v.Value!="1")throw InvalidYaml();
+  Map(credentials,"refs").Children[Scalar(DshKeyRef)]=Scalar(access.Key);
   return(ConfigPlan.FromText(credPath,oldCred,Serialize(credDoc)),ConfigPlan.FromText(configPath,oldConfig,Serialize(doc)));
  }catch(Exception ex) when(ex is YamlException or System.Text.DecoderFallbackException or ArgumentException){throw InvalidYaml();}
 }
