@@ -25,7 +25,7 @@ internal static class CcSwitchSetup
 	internal static string DatabasePath(string home, string appData)
 	{
 		var path = string.IsNullOrEmpty(appData) ? null : Path.Combine(appData, "com.ccswitch.desktop", "app_paths.json");
-		var dir = AbsoluteOr(String(path == null ? new() : ReadObject(ConfigPlan.Read(path)), "app_config_dir_override"), Path.Combine(home, ".cc-switch"));
+		var dir = AbsoluteOr(OptionalString(path == null ? new() : ReadObject(ConfigPlan.Read(path)), "app_config_dir_override"), Path.Combine(home, ".cc-switch"));
 		return Path.Combine(dir, "cc-switch.db");
 	}
 
@@ -45,7 +45,7 @@ internal static class CcSwitchSetup
 		// Only a boolean true refuses. Other values are ignored.
 		if (settings["enableStackMode"] is JsonValue stack && stack.TryGetValue<bool>(out var enableStackMode) && enableStackMode)
 			throw new SetupException("请在 CC Switch 切回直连模式、完全退出后重试；不会覆盖现有代理配置。");
-		var configured = String(settings, codex ? "codexConfigDir" : "claudeConfigDir");
+		var configured = OptionalString(settings, codex ? "codexConfigDir" : "claudeConfigDir");
 		var defaultDir = Path.Combine(home, codex ? ".codex" : ".claude");
 		// Precedence: the CC Switch setting, then the caller's override, then the default under
 		// home.
@@ -63,7 +63,7 @@ internal static class CcSwitchSetup
 		if (codex)
 		{
 			var catalogPath = Path.Combine(clientDir, CatalogName);
-			var catalogPlan = ConfigPlan.FromText(catalogPath, ConfigPlan.Read(catalogPath), Setup.Format(Catalog(selection)) + "\n");
+			var catalogPlan = ConfigPlan.FromText(catalogPath, ConfigPlan.Read(catalogPath), Setup.Format(ModelCatalog(selection)) + "\n");
 			var targetBytes = ConfigPlan.Read(targetPath);
 			var codexConfig = CodexConfiguration(ConfigPlan.ReadText(targetBytes), access, selection.Default, catalogPath);
 			plans.Add(catalogPlan);
@@ -75,7 +75,7 @@ internal static class CcSwitchSetup
 		{
 			var targetBytes = ConfigPlan.Read(targetPath);
 			var targetSettings = ReadObject(targetBytes);
-			if (targetSettings["env"] is JsonObject env && IsLoopback(String(env, "ANTHROPIC_BASE_URL"))) throw ProxyMode();
+			if (targetSettings["env"] is JsonObject env && IsLoopback(OptionalString(env, "ANTHROPIC_BASE_URL"))) throw ProxyMode();
 			Setup.Merge(targetSettings, Target.Claude, access, selection, false);
 			plans.Add(ConfigPlan.FromText(targetPath, targetBytes, Setup.Format(targetSettings) + "\n"));
 			provider = (JsonObject)Setup.MergeDocument(null, Target.Claude, access, selection, false)!;
@@ -182,7 +182,7 @@ internal static class CcSwitchSetup
 		if (apps[app] is not JsonObject entry) throw new SetupException("无法识别 CC Switch 运行状态，未修改配置。");
 		// A missing mode counts as direct. A pending entry or attached set to true still counts as
 		// a takeover.
-		var direct = String(entry, "mode") is null or "direct";
+		var direct = OptionalString(entry, "mode") is null or "direct";
 		if (!direct || entry["pending"] != null || JsonNode.DeepEquals(entry["attached"], JsonValue.Create(true)))
 			throw ProxyMode();
 	}
@@ -223,7 +223,7 @@ internal static class CcSwitchSetup
 	/// <summary>
 	/// An absent key or a JSON null gives null. Any other non-string value is refused.
 	/// </summary>
-	private static string? String(JsonObject obj, string key) => obj[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : (obj[key] == null ? null : throw new SetupException("检测到不兼容的客户端配置字段，未写入。"));
+	private static string? OptionalString(JsonObject obj, string key) => obj[key] is JsonValue value && value.TryGetValue<string>(out var text) ? text : (obj[key] == null ? null : throw new SetupException("检测到不兼容的客户端配置字段，未写入。"));
 	private static bool IsLoopback(string? url) => Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsLoopback;
 	/// <summary>
 	/// Blank input falls back, and relative paths are refused. Trailing separators are trimmed so
@@ -263,7 +263,7 @@ internal static class CcSwitchSetup
 	/// <summary>
 	/// Priority follows selection order, so the first selected id gets 0.
 	/// </summary>
-	private static JsonObject Catalog(ModelSelection selection) => new() { ["models"] = new JsonArray(selection.Ids.Select((id, index) => new JsonObject {
+	private static JsonObject ModelCatalog(ModelSelection selection) => new() { ["models"] = new JsonArray(selection.Ids.Select((id, index) => new JsonObject {
 		["slug"] = id, ["display_name"] = id, ["description"] = "BradeNia · " + id, ["base_instructions"] = "You are Codex, an assistant that helps the user with software development.", ["default_reasoning_level"] = "none",
 		["supported_reasoning_levels"] = new JsonArray(new JsonObject { ["effort"] = "none", ["description"] = "Default" }),
 		["shell_type"] = "shell_command", ["visibility"] = "list", ["supported_in_api"] = true, ["priority"] = index,
