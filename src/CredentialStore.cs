@@ -17,7 +17,7 @@ internal sealed class CredentialStore
 
     public Access? Load()
     {
-        byte[] protected_data;
+        byte[] protectedData;
 
         try
         {
@@ -29,8 +29,8 @@ internal sealed class CredentialStore
                 throw new IOException();
             }
 
-            protected_data = new byte[checked((int)stream.Length)];
-            stream.ReadExactly(protected_data);
+            protectedData = new byte[checked((int)stream.Length)];
+            stream.ReadExactly(protectedData);
         }
         catch (FileNotFoundException)
         {
@@ -42,7 +42,7 @@ internal sealed class CredentialStore
         }
 
         // Throws for data protected by another Windows user; this is not caught here.
-        var json = ProtectedData.Unprotect(protected_data, null, DataProtectionScope.CurrentUser);
+        var json = ProtectedData.Unprotect(protectedData, null, DataProtectionScope.CurrentUser);
 
         try
         {
@@ -66,11 +66,11 @@ internal sealed class CredentialStore
     public void Save(Access access)
     {
         var json = JsonSerializer.SerializeToUtf8Bytes(new SavedAccess(access.Origin, access.Key));
-        byte[] protected_data;
+        byte[] protectedData;
 
         try
         {
-            protected_data = ProtectedData.Protect(json, null, DataProtectionScope.CurrentUser);
+            protectedData = ProtectedData.Protect(json, null, DataProtectionScope.CurrentUser);
         }
         finally
         {
@@ -84,7 +84,7 @@ internal sealed class CredentialStore
         {
             using (var stream = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                stream.Write(protected_data);
+                stream.Write(protectedData);
                 // Forces the bytes to disk before the rename, so the final file is never replaced
                 // by partly written data.
                 stream.Flush(true);
