@@ -70,16 +70,14 @@ internal sealed class ConfigPlan
             JsonNode updated;
             if (target == Target.ZCodeDesktop && Path.GetFileName(path) == "config.json")
             {
-                var document = root ?? new JsonObject();
-                if (document is not JsonObject desktop)
+                if ((root ?? new JsonObject()) is not JsonObject desktop)
                     throw new SetupException("ZCode 桌面配置不是 JSON 对象；未修改文件。");
                 DesktopSetup.MergeZCode(desktop, access, selection, false, false);
                 updated = desktop;
             }
             else
                 updated = Setup.MergeDocument(root, target, access, selection);
-            var output = Utf8.GetBytes(Setup.Format(updated) + "\n");
-            return new ConfigPlan(path, previous, output);
+            return new ConfigPlan(path, previous, Utf8.GetBytes(Setup.Format(updated) + "\n"));
         }
         catch (Exception ex) when (ex is JsonException or DecoderFallbackException)
         {
